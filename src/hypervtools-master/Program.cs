@@ -21,10 +21,19 @@ namespace HypervTools
         // save image to file
         /////////////////////////////////////////////
         static void SaveImageData(byte[] imageData, string sOutputFile) {
-            System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(x, y, System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+            System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(x, y, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
             System.Drawing.Rectangle rect = new System.Drawing.Rectangle(0, 0, x, y);
-            System.Drawing.Imaging.BitmapData bitmapData = bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
-            System.Runtime.InteropServices.Marshal.Copy(imageData, 0, bitmapData.Scan0, x * y * 2);
+            System.Drawing.Imaging.BitmapData bitmapData = bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+
+            // unpack RGB565 (little-endian) into blue, green, red, unused
+            byte[] pixels = new byte[x * y * 4];
+            for (int i = 0; i < x * y; i++) {
+                int pixel = imageData[i * 2] | (imageData[i * 2 + 1] << 8);
+                pixels[i * 4] = (byte)((pixel & 0x1F) * 255 / 31);
+                pixels[i * 4 + 1] = (byte)(((pixel >> 5) & 0x3F) * 255 / 63);
+                pixels[i * 4 + 2] = (byte)((pixel >> 11) * 255 / 31);
+            }
+            System.Runtime.InteropServices.Marshal.Copy(pixels, 0, bitmapData.Scan0, x * y * 4);
             bitmap.UnlockBits(bitmapData);
             bitmap.Save(sOutputFile);
         }

@@ -158,6 +158,24 @@ namespace HypervTools.Tests
         }
 
         [Fact]
+        public void GetThumbnailWritesTheRunningVmScreen() {
+            string file = statePath + ".png";
+            Assert.Equal(0, Run("get-thumbnail", "VM1", file));
+
+            // the stand-in's screen of a running VM: RGB565 0x2418, that is red 4, green 32, blue 24
+            using (System.Drawing.Bitmap picture = new System.Drawing.Bitmap(file)) {
+                Assert.Equal(320, picture.Width);
+                Assert.Equal(240, picture.Height);
+                foreach (System.Drawing.Point point in new[] { new System.Drawing.Point(0, 0), new System.Drawing.Point(319, 239), new System.Drawing.Point(160, 120) }) {
+                    System.Drawing.Color colour = picture.GetPixel(point.X, point.Y);
+                    Assert.InRange(colour.R, 32, 33);
+                    Assert.InRange(colour.G, 129, 130);
+                    Assert.InRange(colour.B, 197, 198);
+                }
+            }
+        }
+
+        [Fact]
         public void UnknownVmIsNotFound() {
             Assert.Equal(1, Run("start-vm-v2", "localhost", "VM3"));
             Assert.Contains("The virtual machine \"VM3\" could not be found.", output);
