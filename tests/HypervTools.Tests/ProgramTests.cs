@@ -9,7 +9,7 @@ using Xunit;
 
 namespace HypervTools.Tests
 {
-    public class ProgramTests
+    public class ProgramTests : IDisposable
     {
         string statePath;
         string output;
@@ -21,6 +21,12 @@ namespace HypervTools.Tests
                 "<host><vm Name='6F3A1C52-8B4E-4D7A-9E21-3C5B7D9A0F14' ElementName='VM1' EnabledState='2' />" +
                 "<vm Name='A2D94E07-1F6B-4C83-B5E9-7D0C2A8F6B31' ElementName='VM2' EnabledState='3' /></host>");
             Environment.SetEnvironmentVariable("HYPERV_STUB_STATE", statePath);
+        }
+
+        // Deletes the state file and the files made beside it.
+        public void Dispose() {
+            foreach (string file in Directory.GetFiles(Path.GetTempPath(), Path.GetFileName(statePath) + "*"))
+                File.Delete(file);
         }
 
         // Runs the program through its own entry point; keeps its console output in output.
