@@ -220,7 +220,7 @@ namespace System.Management
                 case "GetSummaryInformation":
                     List<ManagementBaseObject> summary = new List<ManagementBaseObject>();
                     foreach (string settingPath in (string[])inParams["SettingData"]) {
-                        vm = Find(host, settingPath, "vm") ?? Find(host, settingPath, "snapshot")?.Parent;
+                        vm = Find(host, settingPath, "vm");
                         if (vm == null)
                             return Answer(outParams, InvalidParameter);
                         ManagementBaseObject info = new ManagementBaseObject("Msvm_SummaryInformation");
