@@ -95,7 +95,7 @@ namespace HypervTools
                 Console.WriteLine("VM '{0}' thumbnail were retrieved successfully.", vm["ElementName"]);
                 retval = 0;
             } else {
-                Console.WriteLine("Failed to retrieve VM thumbnail with error {0}", ((UInt32)outParams["ReturnValue"]));
+                Console.WriteLine("Failed to retrieve VM thumbnail with error {0}", outParams["ReturnValue"]);
             }
 
             // Free resources
@@ -600,7 +600,7 @@ namespace HypervTools
 
             // Check results
             if(bDebug)
-                Console.WriteLine("[Create-recoverycheckpoint] Return code= {0} ", (System.UInt32)outParams["ReturnValue"]);
+                Console.WriteLine("[Create-recoverycheckpoint] Return code= {0} ", outParams["ReturnValue"]);
             if((UInt32)outParams["ReturnValue"] == 4096) {
                 // Job created. Wait for job to complete.
                 if(Utility.JobCompleted(outParams, scope)) {
@@ -963,7 +963,7 @@ namespace HypervTools
 
                 // Check results
                 if(bDebug)
-                    Console.WriteLine("[Destory-Snapshot] Return code= {0} ", (System.UInt32)outParams["ReturnValue"]);
+                    Console.WriteLine("[Destory-Snapshot] Return code= {0} ", outParams["ReturnValue"]);
                 if((UInt32)outParams["ReturnValue"] == 4096) {
                     // Job created. Wait for job to complete.
                     if(Utility.JobCompleted(outParams, scope)) {
