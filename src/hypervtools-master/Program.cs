@@ -285,8 +285,6 @@ namespace HypervTools
         static int RequestStateChange(string vmID, string action) {
             int retval = 1;
 
-            ConnectionOptions Conn = new ConnectionOptions();
-
             // Root\Virtualization Namespace
             ManagementScope scope = new ManagementScope(@"root\virtualization", null);
 
@@ -851,7 +849,6 @@ namespace HypervTools
             }
 
             ManagementObjectCollection vmSettings = vm.GetRelated("Msvm_VirtualSystemReferencePoint", "Msvm_ReferencePointOfVirtualSystem", null, null, null, null, false, null);
-            DateTime dtLatest = new DateTime(0);
 
             ManagementObject virtMgmtSvc = Utility.GetServiceObject(scope, "Msvm_VirtualSystemReferencePointService");
             // Remove all reference point
